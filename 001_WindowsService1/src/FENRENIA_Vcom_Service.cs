@@ -150,26 +150,26 @@ namespace WindowsService1
                 Application.SetCompatibleTextRenderingDefault(false);
                 // A mode other than these four creates no port. The thread still enters the
                 // message loop.
-                if (StuInfo.VSPort_Mode == XML_Parsing.VSPort_Work_Mode_Enum.TCP_Client)
+                if (StuInfo.VSPort_Mode == XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_TCPC)
                 {
                     VSPort_TCPC_Class _Dync_VSPort = new VSPort_TCPC_Class(StuInfo);
                     MyVSPort_Dic.Add(StuInfo.Port_Name, _Dync_VSPort);
 
                 }
-                else if (StuInfo.VSPort_Mode == XML_Parsing.VSPort_Work_Mode_Enum.TCP_Server)
+                else if (StuInfo.VSPort_Mode == XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_TCPS)
                 {
 
                     VSPort_TCPS_Class _DyncS_VSPort = new VSPort_TCPS_Class(StuInfo);
 
                     MyVSPort_Dic.Add(StuInfo.Port_Name, _DyncS_VSPort);
                 }
-                else if(StuInfo.VSPort_Mode == XML_Parsing.VSPort_Work_Mode_Enum.UDP_Client)
+                else if(StuInfo.VSPort_Mode == XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_UDP)
                 {
                     VSPort_UDP_Class _DyncU_VSPort = new VSPort_UDP_Class(StuInfo);
 
                      MyVSPort_Dic.Add(StuInfo.Port_Name, _DyncU_VSPort);
                 }
-                else if (StuInfo.VSPort_Mode == XML_Parsing.VSPort_Work_Mode_Enum.MQTTS_Client)
+                else if (StuInfo.VSPort_Mode == XML_Parsing.VSPort_Work_Mode_Enum.VSport_Work_Mode_Mqtt)
                 {
                     VSPort_MQTT_Class _DyncM_VSPort = new VSPort_MQTT_Class(StuInfo);
 
@@ -258,7 +258,7 @@ namespace WindowsService1
             {
                 //notify normal strart monitor
                 MyVSPort_Dic.TryGetValue(monitorInfo_Struct.VSPort_Name, out abs_VSPort_Form value);
-                value.Monitor_Strat((UInt32)monitorInfo_Struct.Console_Monitor_BlindPort);
+                value.Monitor_Strat(monitorInfo_Struct.Console_Monitor_BlindPort);
                 Monitor_VsportName = monitorInfo_Struct.VSPort_Name;
             }
             else if (monitorInfo_Struct.VSPort_Name != "0" && Monitor_VsportName != "" && MyVSPort_Dic.Keys.Contains(monitorInfo_Struct.VSPort_Name)
@@ -268,7 +268,7 @@ namespace WindowsService1
                 MyVSPort_Dic.TryGetValue(Monitor_VsportName, out abs_VSPort_Form value);
                 value.Monitor_Stop();
                 MyVSPort_Dic.TryGetValue(monitorInfo_Struct.VSPort_Name, out abs_VSPort_Form value1);
-                value1.Monitor_Strat((UInt32)monitorInfo_Struct.Console_Monitor_BlindPort);
+                value1.Monitor_Strat(monitorInfo_Struct.Console_Monitor_BlindPort);
                 Monitor_VsportName = monitorInfo_Struct.VSPort_Name;
             }
         }

@@ -89,20 +89,20 @@ namespace XMLParsing_Library
 
         #region---配置文件XMLPath的默认路径并执行初始化
         /*XML配置文件Import地址*/
-        public static string ConfigPath_Import = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase
-            + @"COM_Info\FenreniaVcom_Config.evc";
+        public static string ConfigPath_Import = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+            @"COM_Info\FenreniaVcom_Config.evc");
         /*XML配置文件地址*/
-        public static string ConfigPath = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase
-            + @"COM_Info\VSPort_ini.XML";
+        public static string ConfigPath = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+            @"COM_Info\VSPort_ini.XML");
         /*XML配置文件夹地址*/
-        public static string ConfigPath_Folder = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase
-            + @"COM_Info";
+        public static string ConfigPath_Folder = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+            @"COM_Info");
         /*监视通道配置文件地址*/
-        public static string MonitorPath = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase
-            + @"COM_Info\Monitor.XML";
+        public static string MonitorPath = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+            @"COM_Info\Monitor.XML");
         /*接收清零配置文件地址*/
-        public static string ClearCntPath = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase
-            + @"COM_Info\Clear_Cnt.XML";
+        public static string ClearCntPath = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+            @"COM_Info\Clear_Cnt.XML");
 
         //多任务保护
         private static object FileLock = new object();//定义一个锁对象
@@ -375,8 +375,8 @@ namespace XMLParsing_Library
         /*对一个虚拟串口新建重置一个虚拟串口XML运行时信息*/
         public static void Creat_Service_XMLInfo(string VSPortInfo_XML_PortName)
         {
-            string path = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase
-            + @"COM_Info\" + @"FENRENIA_V" + VSPortInfo_XML_PortName + ".XML";
+            string path = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+            @"COM_Info\" + @"FENRENIA_V" + VSPortInfo_XML_PortName + ".XML");
             FileInfo TmpFileInfo_XML = new FileInfo(path);
             if (TmpFileInfo_XML.Exists)//如果该虚拟串口运行时XML文件存在，则删除XML文件
             {
@@ -438,7 +438,7 @@ namespace XMLParsing_Library
             // The runtime file for a port lives at COM_Info\FENRENIA_V plus the port name plus
             // .XML. The port name is also the root element name that SelectSingleNode looks up
             // below.
-            string path = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"COM_Info\" + @"FENRENIA_V" + VSPortInfo_XML_PortName + ".XML";
+            string path = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase, @"COM_Info\" + @"FENRENIA_V" + VSPortInfo_XML_PortName + ".XML");
             FileInfo TmpFileInfo = new FileInfo(path);
             XML_VcomInfoStruct ReadXMLElement;//当前XML中读到的数据以结构体形式返回
             ReadXMLElement = new XML_VcomInfoStruct();
@@ -593,7 +593,7 @@ namespace XMLParsing_Library
         {
             // A missing file counts as success. The method returns false only when the delete
             // itself throws.
-            string path = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"COM_Info\" + @"FENRENIA_V" + fileName + ".XML";
+            string path = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase, @"COM_Info\" + @"FENRENIA_V" + fileName + ".XML");
             FileInfo TmpFileInfo = new FileInfo(path);
             if (!TmpFileInfo.Exists)
             {
@@ -661,8 +661,8 @@ namespace XMLParsing_Library
             XmlWriter writer = null;
             try
             {
-                String path = System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase
-                        + @"COM_Info\" + @"FENRENIA_V" + RuntimeStruct.Port_Name + ".XML";
+                String path = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+                        @"COM_Info\" + @"FENRENIA_V" + RuntimeStruct.Port_Name + ".XML");
                 FileInfo TmpFileInfo = new FileInfo(path);
                 if (!TmpFileInfo.Exists)
                 {

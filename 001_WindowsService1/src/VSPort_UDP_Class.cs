@@ -116,7 +116,6 @@ namespace WindowsService1
         public override void VSPort_Deleted()
         {
             base.VSPort_Deleted();
-            this.VSPort_UDP_Socket.Shutdown(SocketShutdown.Both);
             this.VSPort_UDP_Socket.Close();
             this.NET_ReceiveThread.Abort();
             this.Frame_Timer.Enabled = false;

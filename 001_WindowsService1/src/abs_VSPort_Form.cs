@@ -281,7 +281,6 @@ namespace WindowsService1
         {
             if (this.Monitor_UDP != null)
             {
-                this.Monitor_UDP.Shutdown(SocketShutdown.Both);
                 this.Monitor_UDP.Close();
             }
             this.IF_Monitor = false;

@@ -147,12 +147,14 @@ namespace WindowsService1
         }
 
         /// <summary>
+        /// The receive thread is aborted before the clients close, so it never polls a closed one.
         /// The listener is closed before the accept thread is aborted so a blocked Accept returns.
         /// Shutdown on a client already dropped by the peer can throw and stop this cleanup.
         /// </summary>
         public override void VSPort_Deleted()
         {
             base.VSPort_Deleted();
+            NET_ReceiveThread.Abort();
             if(VSPort_TCPS_Socket!=null)
             {
                 VSPort_TCPS_Socket.Close();
@@ -165,7 +167,6 @@ namespace WindowsService1
                     client.Close();
                 }
             }
-            NET_ReceiveThread.Abort();
             TCPS_AccpetThread.Abort();
             Stop_TCPS_AccpetThread = false;
             Frame_Timer.Enabled = false;

@@ -43,8 +43,8 @@ namespace WindowsService1
         List<byte> Uart_Receive_List = new List<byte>(4096);
 
         /// <summary>
-        /// The port is created before the socket and receive thread start, and the connect comes
-        /// last, so the receive loop sees an unconnected socket and retries until it connects.
+        /// The port is created before the socket and receive thread start; the receive loop sees an
+        /// unconnected socket and connects it, retrying until it connects, so the link is made once.
         /// </summary>
         public VSPort_TCPC_Class(XML_Parsing.XML_InfoStruct xml_VSPortInfo)
         {
@@ -57,7 +57,6 @@ namespace WindowsService1
             VSPort_IF_SynBaudRate = xml_VSPortInfo.VSPort_IF_SynBaudRate;
             VSPort_Creat(VSPort_PortName);
             Init_Timers();
-            VSport_TCPCConnet();
         }
 
         private void Init_Timers()

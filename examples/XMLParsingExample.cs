@@ -6,7 +6,10 @@ namespace Examples
     // The console side of the files that the service in this folder watches:
     //   xml add NAME TCPC REMOTE_IP REMOTE_PORT | TCPS LOCAL_IP LOCAL_PORT
     //                | UDP REMOTE_IP REMOTE_PORT LOCAL_IP LOCAL_PORT | MQTT DEVICE_SN
-    //   xml remove NAME      xml monitor NAME|0 [UDP_PORT]      xml clear NAME      xml status NAME
+    //   xml remove NAME      xml clear NAME      xml status NAME
+    //   xml monitor Console_BlindPort UDP_PORT      xml monitor VSPort_Name NAME|0
+    // Each command is one call, so one save: the service acts on every second change event, and
+    // a second save soon after the first can reach it as one event.
     static class XMLParsingExample
     {
         public static void Run(string[] args)
@@ -46,11 +49,7 @@ namespace Examples
                     Delete_Console_XML_Node(name);
                     break;
                 case "monitor":
-                    if (args.Length > 2)
-                    {
-                        Modify_Monitor_XMLInfo("Console_BlindPort", args[2]);
-                    }
-                    Modify_Monitor_XMLInfo("VSPort_Name", name);
+                    Modify_Monitor_XMLInfo(name, args[2]);
                     break;
                 case "clear":
                     Modify_ClearCnt_XMLInfo(name);

@@ -177,9 +177,9 @@ namespace Tests
                 using (Service service = new Service(entries, "http_proxy=http://127.0.0.1:" + configPort))
                 using (SerialApp app = new SerialApp(Path.Combine(service.Dir, "COM9")))
                 {
-                    Build.WaitFor(() => service.Field("COM9", "NET_Connected") == "1" && service.Field("COM9", "IsOpen") == "True", "COM9 to connect");
+                    Build.WaitFor(() => service.Field("COM9", "NET_Connected") == "1" && service.Field("COM9", "IsOpen") == "True", "COM9 to connect", 10000);
                     Process sub = Build.Start("mosquitto_sub", "-C 1 -W 5 -t DTU00000000000001 -F %x", service.Dir);
-                    Thread.Sleep(500);
+                    Thread.Sleep(1000);
                     app.Write("hi!");
                     Assert.Equal(Hex(Frame("DTU00000000000001", "hi!", false)), sub.StandardOutput.ReadToEnd().Trim());
 

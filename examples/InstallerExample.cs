@@ -11,6 +11,8 @@ namespace Examples
     {
         public static void Run(string[] args)
         {
+            // The setup makes the target folder and puts the program's files there before its custom step.
+            Directory.CreateDirectory(args[0]);
             // The setup passes Windows paths that end with a backslash; /target has a "/" after it.
             string folder = Path.GetFullPath(args[0]).Replace('/', '\\').TrimEnd('\\') + @"\";
             Customsteps steps = new SetupCustomsteps();

@@ -15,6 +15,7 @@ namespace Examples
         public static void Run(string[] args)
         {
             string name = args[1];
+            Init_Environment();
             switch (args[0])
             {
                 case "add":

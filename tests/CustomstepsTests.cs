@@ -27,7 +27,7 @@ namespace Tests
             Assert.Contains("FenreniaVcom_Console.exe", File.ReadAllText(Path.Combine(desktop, "云虚拟串口.lnk")));
 
             Directory.Delete(desktop, true);
-            Assert.Contains("CreateDesktopShortcut: False", Run(target, root));
+            Assert.Contains("CreateDesktopShortcut: False", Run(Path.Combine(root, "new"), root));
             Directory.Delete(root, true);
         }
 

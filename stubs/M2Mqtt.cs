@@ -70,6 +70,10 @@ namespace uPLibrary.Networking.M2Mqtt
                 IsConnected = true;
                 new Thread(Receive) { IsBackground = true }.Start();
             }
+            else
+            {
+                client.Close();
+            }
             return returnCode;
         }
 

@@ -16,7 +16,8 @@ namespace Tests
         public void TcpServerPortRelaysBothWaysAndReportsTheSerialLine()
         {
             int port = Build.FreePort();
-            using (Service service = new Service(Service.Tcps("COM5", port)))
+            // COM5 named twice, as two adds of one name leave it, is made once.
+            using (Service service = new Service(Service.Tcps("COM5", port) + Service.Tcps("COM5", port)))
             using (Socket client = Net.Connect(port))
             {
                 Build.WaitFor(() => File.Exists(service.Info("FENRENIA_VCOM5.XML")), "COM5's runtime file");
@@ -75,6 +76,8 @@ namespace Tests
             int local = Build.FreePort();
             using (Socket peer = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
+                // Held without address reuse, so the port can't be bound a second time.
+                peer.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                 peer.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 int remote = ((IPEndPoint)peer.LocalEndPoint).Port;
                 string add = $"add COM8 UDP 127.0.0.1 {remote} 127.0.0.1 {local}";
@@ -96,6 +99,12 @@ namespace Tests
                         app.Write("pong");
                         Assert.Equal("pong", Net.Read(peer));
                     }
+
+                    // A port whose local UDP port is taken leaves the service running.
+                    service.Console($"add COM9 UDP 127.0.0.1 {local} 127.0.0.1 {remote}");
+                    Build.WaitFor(() => File.Exists(service.Info("FENRENIA_VCOM9.XML")), "COM9's runtime file");
+                    Thread.Sleep(500);
+                    Assert.False(service.Process.HasExited, "the service ended");
                 }
             }
         }
@@ -154,6 +163,14 @@ namespace Tests
                 Build.WaitFor(() => !File.Exists(service.Info("FENRENIA_VCOM7.XML")), "COM7's runtime file to go");
                 Thread.Sleep(500);
                 Assert.False(service.Process.HasExited, "the service ended");
+
+                // With the monitored port gone, another port can be monitored.
+                int port8 = Build.FreePort();
+                service.Console($"add COM8 TCPS 127.0.0.1 {port8}");
+                Socket client8 = Net.Connect(port8);
+                service.Console("monitor VSPort_Name COM8");
+                Net.Send(client8, "net8");
+                Assert.Equal("177 net8", Tagged(monitor));
             }
         }
 
@@ -176,7 +193,19 @@ namespace Tests
             {
                 using (Service service = new Service(entries, "http_proxy=http://127.0.0.1:" + configPort))
                 using (SerialApp app = new SerialApp(Path.Combine(service.Dir, "COM9")))
+                using (Socket monitor = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
+                    // A port with no device settings yet still copies what it gets to the monitor.
+                    monitor.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                    service.Console("monitor Console_BlindPort " + ((IPEndPoint)monitor.LocalEndPoint).Port);
+                    service.Console("monitor VSPort_Name COM10");
+                    using (SerialApp app10 = new SerialApp(Path.Combine(service.Dir, "COM10")))
+                    {
+                        Build.WaitFor(() => service.Field("COM10", "IsOpen") == "True", "the open port");
+                        app10.Write("early");
+                        Assert.Equal("178 early", Tagged(monitor));
+                    }
+
                     Build.WaitFor(() => service.Field("COM9", "NET_Connected") == "1" && service.Field("COM9", "IsOpen") == "True", "COM9 to connect", 10000);
                     Process sub = Build.Start("mosquitto_sub", "-C 1 -W 5 -t DTU00000000000001 -F %x", service.Dir);
                     Thread.Sleep(1000);
@@ -195,6 +224,47 @@ namespace Tests
             {
                 config.Kill();
             }
+        }
+
+        [Fact]
+        public void CloudPortAsksAgainAfterAServerErrorAndRetriesABrokerThatDrops()
+        {
+            TcpListener broker = new TcpListener(IPAddress.Loopback, 0), config = new TcpListener(IPAddress.Loopback, 0);
+            broker.Start();
+            config.Start();
+            string body = "{\"serverIP\":\"127.0.0.1\",\"serverPort\":" + ((IPEndPoint)broker.LocalEndpoint).Port + ",\"pubtoptic\":\"P\",\"subtoptic\":\"S\"}";
+            // The first answer is a server error, the next ones name a broker that drops each connection.
+            new Thread(() =>
+            {
+                try
+                {
+                    for (string status = "500 Internal Server Error"; ; status = "200 OK")
+                    {
+                        using (Socket request = config.AcceptSocket())
+                        {
+                            Thread.Sleep(300);
+                            request.Receive(new byte[4096]);
+                            string text = status.StartsWith("200") ? body : "";
+                            request.Send(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {text.Length}\r\nConnection: close\r\n\r\n{text}"));
+                        }
+                    }
+                }
+                catch (SocketException)
+                {
+                    // config.Stop() at the end of the test.
+                }
+            }) { IsBackground = true }.Start();
+            using (Service service = new Service(Cloud("COM9", "SN"), "http_proxy=http://127.0.0.1:" + ((IPEndPoint)config.LocalEndpoint).Port))
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.True(broker.Server.Poll(10000000, SelectMode.SelectRead), "no try to reach the broker");
+                    broker.AcceptSocket().Close();
+                }
+                Assert.False(service.Process.HasExited, "the service ended");
+            }
+            broker.Stop();
+            config.Stop();
         }
 
         [Fact]

@@ -142,10 +142,15 @@ namespace WindowsService1
 
         private void Creat_VSPortAnd_MsgCycle(XML_Parsing.XML_InfoStruct StuInfo)
         {
-            // Serialises creation with the add pass in on_VSPortConfig_Changed, since the
-            // dictionary itself is not thread-safe.
+            // Serialises creation with the add and delete passes in on_VSPortConfig_Changed, since
+            // the dictionary itself is not thread-safe.
             lock (NewLock)
             {
+                // A name that an earlier thread has already registered is not made a second time.
+                if (MyVSPort_Dic.ContainsKey(StuInfo.Port_Name))
+                {
+                    return;
+                }
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 // A mode other than these four creates no port. The thread still enters the
@@ -276,6 +281,11 @@ namespace WindowsService1
         //删除某个端口实例方法
         private void Delete_VSPort(abs_VSPort_Form abs_VSPort)
         {
+            // A deleted port is no longer monitored, so another port can be.
+            if (abs_VSPort.VSPort_PortName == Monitor_VsportName)
+            {
+                Monitor_VsportName = "";
+            }
             // The work mode numbers 0 to 3 match the TCP client, TCP server, UDP and MQTT classes.
             // Any other value deletes nothing.
             if (abs_VSPort.VSPort_WorkMode == 0)
@@ -333,42 +343,42 @@ namespace WindowsService1
                 foreach (var xML_InfoStruct in xML_InfoStructsList)
                 {
                     // New names start on their own threads. The threads block on the same lock, so
-                    // they add to the dictionary only after this pass.
+                    // they add to the dictionary only after both passes.
                     if (!MyVSPort_Dic.ContainsKey(xML_InfoStruct.Port_Name))
                     {
                         GetVSPort_Instance_Method(xML_InfoStruct);
                     }
                 }
-            }
 
-            //Caculate whether deleting port instance is needed
-            var KeyCollection = MyVSPort_Dic.Keys;
-            // Names to remove are gathered first and removed after the loop, because removing from
-            // a dictionary while enumerating its keys throws.
-            List<string> Str_List = new List<string>();
-            foreach (var Str in KeyCollection)
-            {
-                bool NeedCreat = true;
-                foreach (var xML_InfoStruct in xML_InfoStructsList)
+                //Caculate whether deleting port instance is needed
+                var KeyCollection = MyVSPort_Dic.Keys;
+                // Names to remove are gathered first and removed after the loop, because removing from
+                // a dictionary while enumerating its keys throws.
+                List<string> Str_List = new List<string>();
+                foreach (var Str in KeyCollection)
                 {
-                    if (Str == xML_InfoStruct.Port_Name)
+                    bool NeedCreat = true;
+                    foreach (var xML_InfoStruct in xML_InfoStructsList)
                     {
-                        NeedCreat = false;
+                        if (Str == xML_InfoStruct.Port_Name)
+                        {
+                            NeedCreat = false;
+                        }
+                    }
+
+                    if (NeedCreat)
+                    {
+                        MyVSPort_Dic.TryGetValue(Str, out abs_VSPort_Form value);
+                        Delete_VSPort(value);
+                        Str_List.Add(Str);
                     }
                 }
-
-                if (NeedCreat)
+                if (Str_List.Count != 0)
                 {
-                    MyVSPort_Dic.TryGetValue(Str, out abs_VSPort_Form value);
-                    Delete_VSPort(value);
-                    Str_List.Add(Str);
-                }
-            }
-            if (Str_List.Count != 0)
-            {
-                foreach (var item in Str_List)
-                {
-                    MyVSPort_Dic.Remove(item);
+                    foreach (var item in Str_List)
+                    {
+                        MyVSPort_Dic.Remove(item);
+                    }
                 }
             }
         }

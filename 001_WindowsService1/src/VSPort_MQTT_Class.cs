@@ -78,8 +78,15 @@ namespace WindowsService1
                 {
                     if (MqttClient.IsConnected == false)
                     {
-                        MqttClient.Connect(MQTT_Deviceinfo.pubtoptic, MQTT_Deviceinfo.user, MQTT_Deviceinfo.password);
-                        MqttClient.Subscribe(new string[] { MQTT_Deviceinfo.subtoptic }, new byte[] { 0x00 });
+                        // A broker that can't be reached or drops the link is tried again on the next pass.
+                        try
+                        {
+                            MqttClient.Connect(MQTT_Deviceinfo.pubtoptic, MQTT_Deviceinfo.user, MQTT_Deviceinfo.password);
+                            MqttClient.Subscribe(new string[] { MQTT_Deviceinfo.subtoptic }, new byte[] { 0x00 });
+                        }
+                        catch (Exception)
+                        {
+                        }
                         if(VSPort_NetConnected == true)
                         {
                             VSPort_NetConnected = false;
@@ -180,7 +187,15 @@ namespace WindowsService1
             }
             stream.Write(bytes, 0, bytes.Length);
             stream.Close();
-            HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            HttpWebResponse httpWebResponse;
+            try
+            {
+                httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            }
+            catch (Exception)
+            {
+                return null;
+            }
             StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
             string text = streamReader.ReadToEnd();
             streamReader.Close();
@@ -283,7 +298,9 @@ namespace WindowsService1
             //根据 透传 Topic 的协议计算出 发送数据总长度
             int SendBuff_Length = 22 + msg.Length + 2;
 
-            Byte[] DestID_buff = System.Text.Encoding.Default.GetBytes(MQTT_Deviceinfo.pubtoptic);          //目标ID  即本地发送数据到哪个设备
+            // Until the device settings arrive there is no device ID; nothing is published then,
+            // but the monitor still gets the data.
+            Byte[] DestID_buff = System.Text.Encoding.Default.GetBytes(MQTT_Deviceinfo?.pubtoptic ?? "");          //目标ID  即本地发送数据到哪个设备
 
             byte[] SendBuff_buff = new byte[SendBuff_Length];
 

@@ -87,9 +87,9 @@ namespace WindowsService1
                     byte[] buff = new byte[2048];//开辟一个缓冲区，存储接收到的信息  
                     try
                     {
-                        // Receives only what is already buffered; more than 2048 available bytes
-                        // would exceed the buffer and throw, which the catch drops.
-                        int read = VSPort_TCPC_Socket.Available;
+                        // Receives only what is already buffered, at most one buffer full; the rest
+                        // is read on the next pass.
+                        int read = Math.Min(VSPort_TCPC_Socket.Available, buff.Length);
                         Count = VSPort_TCPC_Socket.Receive(buff, read, SocketFlags.None);
                         VSPort_NET_RecevCnt += Convert.ToUInt64(Count);
                         Vcom_RunTime_Struct.NET_RecevCnt = VSPort_NET_RecevCnt;
@@ -131,7 +131,14 @@ namespace WindowsService1
             base.VSPort_Deleted();
             if (VSPort_NetConnected)
             {
-                VSPort_TCPC_Socket.Shutdown(SocketShutdown.Both);
+                // Shutdown throws when the peer has just reset the link; the socket is closed all the same.
+                try
+                {
+                    VSPort_TCPC_Socket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException)
+                {
+                }
                 VSPort_TCPC_Socket.Close();
             }
             // Thread.Abort ends the receive loop, which has no exit condition of its own.
@@ -144,13 +151,14 @@ namespace WindowsService1
         }
 
         /// <summary>
-        /// Builds a fresh socket each attempt, since a socket that failed to connect or was closed
-        /// cannot be reused; leftover serial bytes are dropped on success.
+        /// Closes the last socket and builds a fresh one each attempt, since a socket that failed to
+        /// connect or was closed cannot be reused; leftover serial bytes are dropped on success.
         /// </summary>
         public bool VSport_TCPCConnet()
         {
             try
             {
+                VSPort_TCPC_Socket.Close();
                 TCPC_IE = new IPEndPoint(System.Net.IPAddress.Parse(VSport_TCPC_DesIPAddr), VSport_TCPC_DesPort);
                 VSPort_TCPC_Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 VSPort_TCPC_Socket.ReceiveBufferSize = 2048;
@@ -161,7 +169,10 @@ namespace WindowsService1
                 return false;
             }
             VSPort_NetConnected = true;
-            Uart_Receive_List.Clear();
+            lock (Frame_Timer)
+            {
+                Uart_Receive_List.Clear();
+            }
             Vcom_RunTime_Struct.NET_Connected = 1;
             return true;
         }
@@ -265,7 +276,10 @@ namespace WindowsService1
             {
                 Vcom_RunTime_Struct.NET_Connected = 0;
                 VSPort_NetConnected = false;
-                Uart_Receive_List.Clear();
+                lock (Frame_Timer)
+                {
+                    Uart_Receive_List.Clear();
+                }
                 VSport_TCPCConnet();
                 Thread.Sleep(1000);
             }

@@ -106,9 +106,10 @@ namespace WindowsService1
                             byte[] buff = new byte[2048];//开辟一个缓冲区，存储接收到的信息  
                             try
                             {
-                                int read = Client.Available;
+                                int read = Math.Min(Client.Available, buff.Length);
                                 // Skips idle clients so Receive cannot block on one of them while
-                                // the lock is held and stall the others.
+                                // the lock is held and stall the others. What exceeds one buffer is
+                                // read on the next pass.
                                 if (read > 0)
                                 {
                                     Count = Client.Receive(buff, read, SocketFlags.None);
@@ -149,7 +150,7 @@ namespace WindowsService1
         /// <summary>
         /// The receive thread is aborted before the clients close, so it never polls a closed one.
         /// The listener is closed before the accept thread is aborted so a blocked Accept returns.
-        /// Shutdown on a client already dropped by the peer can throw and stop this cleanup.
+        /// A client that the peer has just reset is closed without Shutdown, which throws then.
         /// </summary>
         public override void VSPort_Deleted()
         {
@@ -163,11 +164,17 @@ namespace WindowsService1
             {
                 foreach(Socket client in TCPS_Connected_Clients)
                 {
-                    client.Shutdown(SocketShutdown.Both);
+                    try
+                    {
+                        client.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (SocketException)
+                    {
+                    }
                     client.Close();
                 }
             }
-            TCPS_AccpetThread.Abort();
+            TCPS_AccpetThread?.Abort();
             Stop_TCPS_AccpetThread = false;
             Frame_Timer.Enabled = false;
             Frame_Timer.Dispose();
@@ -177,8 +184,8 @@ namespace WindowsService1
         }
 
         /// <summary>
-        /// Bind or listen errors are swallowed, and the accept thread still starts and true is
-        /// still returned; Accept then throws each pass and the loop simply keeps going.
+        /// A bind or listen error returns false and starts no accept thread; the port then has no
+        /// network side.
         /// </summary>
         public bool VSport_TCPSListen()
         {
@@ -193,6 +200,7 @@ namespace WindowsService1
             }
             catch
             {
+                return false;
             }
             TCPS_AccpetThread = new Thread(TCPS_AcceptClient);
             // Background thread, so it does not keep the process alive on exit.
@@ -349,7 +357,7 @@ namespace WindowsService1
 
         /// <summary>
         /// Builds a new list and swaps it in, because removing from TCPS_Connected_Clients while
-        /// iterating it would throw. Dropped sockets are not closed here.
+        /// iterating it would throw. Dropped sockets are closed here.
         /// </summary>
         private void IF_ClientConnected()
         {
@@ -370,6 +378,7 @@ namespace WindowsService1
                     if ((TempPart1 && TempPart2==0) || (TempPart3 == false))
                     {
                         New_TCPS_Connected_Clients.Remove(Client);
+                        Client.Close();
                     }
                 }
                 TCPS_Connected_Clients = New_TCPS_Connected_Clients;

@@ -63,7 +63,17 @@ namespace WindowsService1
             VSPort_UDP_Socket = new Socket(AddressFamily.InterNetwork,
                                            SocketType.Dgram, ProtocolType.Udp);
             VSPort_UDP_Socket.ReceiveBufferSize = 2048;
-            VSPort_UDP_Socket.Bind(UDP_LocalIE);
+            // A local port that is already taken leaves this port with no network side, and the
+            // socket closed, instead of ending the service.
+            try
+            {
+                VSPort_UDP_Socket.Bind(UDP_LocalIE);
+            }
+            catch (SocketException)
+            {
+                VSPort_UDP_Socket.Close();
+                return;
+            }
 
             //网络数据接收线程
             NET_ReceiveThread = new Thread(UDP_Receive);
@@ -117,7 +127,7 @@ namespace WindowsService1
         {
             base.VSPort_Deleted();
             this.VSPort_UDP_Socket.Close();
-            this.NET_ReceiveThread.Abort();
+            this.NET_ReceiveThread?.Abort();
             this.Frame_Timer.Enabled = false;
             this.Frame_Timer.Dispose();
             this.vsport.Delete();

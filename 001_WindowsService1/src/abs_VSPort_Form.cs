@@ -71,8 +71,8 @@ namespace WindowsService1
         public System.Timers.Timer Renew_Timer = new System.Timers.Timer();
 
         /// <summary>
-        /// InitializeComponent failures are swallowed, so vsport may be null afterwards and the
-        /// next line would then throw.
+        /// An InitializeComponent failure, such as a control that is not registered, is thrown on
+        /// as it is.
         /// </summary>
         public abs_VSPort_Form()
         {
@@ -82,6 +82,7 @@ namespace WindowsService1
             }
             catch (Exception)
             {
+                throw;
             }
             // Disabled because timer, receive and accept threads touch the control and fields
             // directly instead of marshalling to the UI thread.

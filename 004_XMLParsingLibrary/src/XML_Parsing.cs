@@ -661,23 +661,25 @@ namespace XMLParsing_Library
             XmlWriter writer = null;
             try
             {
-                String path = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
-                        @"COM_Info\" + @"FENRENIA_V" + RuntimeStruct.Port_Name + ".XML");
-                FileInfo TmpFileInfo = new FileInfo(path);
-                if (!TmpFileInfo.Exists)
+                // Writers of every port share FileLock from the check to Close, so a second update
+                // waits for the first instead of failing to open the file.
+                lock (FileLock)
                 {
-                    // Creat_Service_XMLInfo writes zeros first. The writer below then replaces the
-                    // whole file with the given struct.
-                    Creat_Service_XMLInfo(RuntimeStruct.Port_Name);
-                }
-                XmlWriterSettings settings = new XmlWriterSettings();
-                settings.Indent = true;
-                settings.NewLineOnAttributes = false;
-                // XmlWriter.Create truncates the file. A reader that runs between here and Close
-                // may see partial XML and get a default or partial struct from Get_VcomInfo.
-                writer = XmlWriter.Create(path, settings);
-                lock (RuntimeStruct.Port_Name)
-                {
+                    String path = Path.Combine(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+                            @"COM_Info\" + @"FENRENIA_V" + RuntimeStruct.Port_Name + ".XML");
+                    FileInfo TmpFileInfo = new FileInfo(path);
+                    if (!TmpFileInfo.Exists)
+                    {
+                        // Creat_Service_XMLInfo writes zeros first. The writer below then replaces the
+                        // whole file with the given struct.
+                        Creat_Service_XMLInfo(RuntimeStruct.Port_Name);
+                    }
+                    XmlWriterSettings settings = new XmlWriterSettings();
+                    settings.Indent = true;
+                    settings.NewLineOnAttributes = false;
+                    // XmlWriter.Create truncates the file. A reader that runs between here and Close
+                    // may see partial XML and get a default or partial struct from Get_VcomInfo.
+                    writer = XmlWriter.Create(path, settings);
                     writer.WriteStartDocument();
                     writer.WriteStartElement(RuntimeStruct.Port_Name);
                     // The element order must stay the same as in Creat_Service_XMLInfo, because

@@ -28,6 +28,11 @@ namespace IWshRuntimeLibrary
         public int WindowStyle { get; set; }
         public string WorkingDirectory { get; set; }
 
+        // The interface's vtable gaps: nothing here calls them.
+        void IWshShortcut._VtblGap1_2() { }
+        void IWshShortcut._VtblGap2_1() { }
+        void IWshShortcut._VtblGap3_1() { }
+
         public void Save()
         {
             File.WriteAllLines(FullName, new[] { TargetPath, Arguments, WorkingDirectory, IconLocation, Description, WindowStyle.ToString() });

@@ -10,7 +10,8 @@ namespace IWshRuntimeLibrary {
     public interface IWshShortcut {
         /// <summary>
         /// Calls go through the COM interface, so keep the DispIds and the member order as they
-        /// are.
+        /// are. Each _VtblGapN_M method holds the M vtable slots of members not used here
+        /// (Hotkey, RelativePath, Load), so the members after it keep their slots.
         /// </summary>
         [DispId(0)]
         string FullName { [MethodImpl(MethodImplOptions.InternalCall), DispId(0)] [return: MarshalAs(UnmanagedType.BStr)] get; }
@@ -21,8 +22,12 @@ namespace IWshRuntimeLibrary {
         [DispId(1001)]
         string Description { [MethodImpl(MethodImplOptions.InternalCall), DispId(1001)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(1001)] [param: In, MarshalAs(UnmanagedType.BStr)] set; }
 
+        void _VtblGap1_2();
+
         [DispId(1003)]
         string IconLocation { [MethodImpl(MethodImplOptions.InternalCall), DispId(1003)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(1003)] [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+
+        void _VtblGap2_1();
 
         [DispId(1005)]
         string TargetPath { [MethodImpl(MethodImplOptions.InternalCall), DispId(1005)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(1005)] [param: In, MarshalAs(UnmanagedType.BStr)] set; }
@@ -35,6 +40,8 @@ namespace IWshRuntimeLibrary {
 
         [DispId(1007)]
         string WorkingDirectory { [MethodImpl(MethodImplOptions.InternalCall), DispId(1007)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(1007)] [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+
+        void _VtblGap3_1();
 
         /// <summary>
         /// Writes the .lnk file to the path that was passed to CreateShortcut.

@@ -51,9 +51,8 @@ namespace Library
                   IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(deskTopDir + @"云虚拟串口.lnk");//创建快捷方式对象
 
                 shortcut.TargetPath = exePath + FileName;//指定目标路径
-                // This is the installer process's current directory, not the folder of the target
-                // program.
-                shortcut.WorkingDirectory = Environment.CurrentDirectory;//设置起始位置
+                // The program starts in its own folder.
+                shortcut.WorkingDirectory = exePath;//设置起始位置
                 shortcut.WindowStyle = 1;//设置运行方式，默认为常规窗口
                 shortcut.Description = FileName;   //设置备注
                 shortcut.IconLocation = exePath + "favicon1.ico"; //设置图标路径
@@ -93,6 +92,7 @@ namespace Library
                 p.StartInfo.WorkingDirectory = @"C:\Program Files\Eltima Software\VSP AX DEMO 7.2";
                 p.Start();
                 p.WaitForExit();
+                p.Dispose();
             }
 
             LogWrite ("Uninstall!");
@@ -168,7 +168,7 @@ namespace Library
                 IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(deskTopDir + @"FenreniaVcom.lnk");//创建快捷方式对象
 
                 shortcut.TargetPath = path + @"\FenreniaVcom_Console.exe";//指定目标路径
-                shortcut.WorkingDirectory = Environment.CurrentDirectory;//设置起始位置
+                shortcut.WorkingDirectory = path;//设置起始位置
                 shortcut.WindowStyle = 1;//设置运行方式，默认为常规窗口
                 shortcut.Description = "FenreniaVcom";   //设置备注
                 shortcut.IconLocation = path + @"\favicon1.ico"; //设置图标路径

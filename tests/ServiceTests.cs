@@ -1,8 +1,11 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using WindowsService1;
@@ -233,7 +236,9 @@ namespace Tests
             broker.Start();
             config.Start();
             string body = "{\"serverIP\":\"127.0.0.1\",\"serverPort\":" + ((IPEndPoint)broker.LocalEndpoint).Port + ",\"pubtoptic\":\"P\",\"subtoptic\":\"S\"}";
-            // The first answer is a server error, the next ones name a broker that drops each connection.
+            X509Certificate2 certificate = new X509Certificate2(Path.Combine(Build.Folder("stubs/DeviceConfigServer"), "server.pfx"), "");
+            // Through the tunnel that the service asks for, the first answer is a server error, the
+            // next ones name a broker that drops each connection.
             new Thread(() =>
             {
                 try
@@ -241,17 +246,23 @@ namespace Tests
                     for (string status = "500 Internal Server Error"; ; status = "200 OK")
                     {
                         using (Socket request = config.AcceptSocket())
+                        using (SslStream tls = new SslStream(new NetworkStream(request)))
                         {
                             Thread.Sleep(300);
                             request.Receive(new byte[4096]);
+                            request.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+                            tls.AuthenticateAsServer(certificate);
+                            Thread.Sleep(300);
+                            tls.Read(new byte[4096], 0, 4096);
                             string text = status.StartsWith("200") ? body : "";
-                            request.Send(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {text.Length}\r\nConnection: close\r\n\r\n{text}"));
+                            byte[] answer = Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {text.Length}\r\nConnection: close\r\n\r\n{text}");
+                            tls.Write(answer, 0, answer.Length);
                         }
                     }
                 }
-                catch (SocketException)
+                catch (Exception)
                 {
-                    // config.Stop() at the end of the test.
+                    // config.Stop() at the end of the test, or a handshake that failed.
                 }
             }) { IsBackground = true }.Start();
             using (Service service = new Service(Cloud("COM9", "SN"), "http_proxy=http://127.0.0.1:" + ((IPEndPoint)config.LocalEndpoint).Port))

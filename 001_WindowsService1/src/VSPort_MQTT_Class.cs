@@ -167,7 +167,7 @@ namespace WindowsService1
         }
         public Deviceinfo Post()
         {
-            string Url_Str = "http://dtu.device-config.example//api/index/devconfig?id=";
+            string Url_Str = "https://dtu.device-config.example//api/index/devconfig?id=";
             string Str = "&ver=1.0&cmd=1";
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(string.Format("{0}{1}{2}", Url_Str, MQTT_deviceSN_Num, Str));
             byte[] bytes = Encoding.GetEncoding("UTF-8").GetBytes(this.MQTT_deviceSN_Num);

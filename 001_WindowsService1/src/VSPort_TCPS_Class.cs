@@ -150,7 +150,8 @@ namespace WindowsService1
         /// <summary>
         /// The receive thread is aborted before the clients close, so it never polls a closed one.
         /// The listener is closed before the accept thread is aborted so a blocked Accept returns.
-        /// A client that the peer has just reset is closed without Shutdown, which throws then.
+        /// Shutdown throws on a client that the peer has just reset; that client is closed all the
+        /// same.
         /// </summary>
         public override void VSPort_Deleted()
         {

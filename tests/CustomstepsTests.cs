@@ -33,7 +33,7 @@ namespace Tests
 
         static string Run(string target, string home)
         {
-            var example = Build.Start("mono", "Examples.exe installer " + target, Build.Folder("001_WindowsService1"), "HOME=" + home);
+            var example = Build.Start("mono", "Examples.exe installer " + target, Build.Folder("WindowsService1"), "HOME=" + home);
             string output = example.StandardOutput.ReadToEnd();
             example.WaitForExit();
             return output;

@@ -68,7 +68,7 @@ namespace Tests
 
         public Service(string ports, params string[] environment)
         {
-            string build = Build.Folder("001_WindowsService1");
+            string build = Build.Folder("WindowsService1");
             Directory.CreateDirectory(Path.Combine(Dir, "COM_Info"));
             foreach (string file in Directory.GetFiles(build))
             {

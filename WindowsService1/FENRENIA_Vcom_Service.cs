@@ -286,24 +286,24 @@ namespace WindowsService1
             {
                 Monitor_VsportName = "";
             }
-            // The work mode numbers 0 to 3 match the TCP client, TCP server, UDP and MQTT classes.
-            // Any other value deletes nothing.
-            if (abs_VSPort.VSPort_WorkMode == 0)
+            // The four work modes match the TCP client, TCP server, UDP and MQTT classes. Any other
+            // value deletes nothing.
+            if (abs_VSPort.VSPort_WorkMode == (uint)XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_TCPC)
             {
                 VSPort_TCPC_Class VSPort_TCPC_Old = (VSPort_TCPC_Class)abs_VSPort;
                 VSPort_TCPC_Old.VSPort_Deleted();
             }
-            else if (abs_VSPort.VSPort_WorkMode == 1)
+            else if (abs_VSPort.VSPort_WorkMode == (uint)XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_TCPS)
             {
                 VSPort_TCPS_Class VSPort_TCPS_Old = (VSPort_TCPS_Class)abs_VSPort;
                 VSPort_TCPS_Old.VSPort_Deleted(); 
             }
-            else if (abs_VSPort.VSPort_WorkMode == 2)
+            else if (abs_VSPort.VSPort_WorkMode == (uint)XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_UDP)
             {
                 VSPort_UDP_Class VSPort_UDP_Old = (VSPort_UDP_Class)abs_VSPort;
                 VSPort_UDP_Old.VSPort_Deleted();
             }
-            else if (abs_VSPort.VSPort_WorkMode == 3)
+            else if (abs_VSPort.VSPort_WorkMode == (uint)XML_Parsing.VSPort_Work_Mode_Enum.VSport_Work_Mode_Mqtt)
             {
                 VSPort_MQTT_Class VSPort_MQTT_Old = (VSPort_MQTT_Class)abs_VSPort;
                 VSPort_MQTT_Old.VSPort_Deleted();

@@ -22,7 +22,7 @@ namespace WindowsService1
         {
             this.VSPort_PortName = xml_VSPortInfo.Port_Name;
             this.VSPort_RemarkName = xml_VSPortInfo.VSPort_RemarkName;
-            this.VSPort_WorkMode = 3;
+            this.VSPort_WorkMode = (uint)XML_Parsing.VSPort_Work_Mode_Enum.VSport_Work_Mode_Mqtt;
             this.MQTT_deviceSN_Num = xml_VSPortInfo.MQTT_DeviceSN_Num;
 
             this.VSPort_IF_SimBaudRate = xml_VSPortInfo.VSPort_IF_SimBaudRate;

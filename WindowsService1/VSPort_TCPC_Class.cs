@@ -50,7 +50,7 @@ namespace WindowsService1
         {
             VSPort_PortName = xml_VSPortInfo.Port_Name;
             VSPort_RemarkName = xml_VSPortInfo.VSPort_RemarkName;
-            VSPort_WorkMode = 0;
+            VSPort_WorkMode = (uint)XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_TCPC;
             VSport_TCPC_DesIPAddr = xml_VSPortInfo.TCPC_RemoteIP;
             VSport_TCPC_DesPort = xml_VSPortInfo.TCPC_RemotePort;
             VSPort_IF_SimBaudRate = xml_VSPortInfo.VSPort_IF_SimBaudRate;

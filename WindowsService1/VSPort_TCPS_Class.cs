@@ -66,7 +66,7 @@ namespace WindowsService1
         {
             VSPort_PortName = xml_VSPortInfo.Port_Name;
             VSPort_RemarkName = xml_VSPortInfo.VSPort_RemarkName;
-            VSPort_WorkMode = 1;
+            VSPort_WorkMode = (uint)XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_TCPS;
             VSport_TCPS_LocalIPAddr = xml_VSPortInfo.TCPS_LocalIP;
             VSport_TCPS_LocalPort = xml_VSPortInfo.TCPS_LocalPort;
             VSPort_IF_SimBaudRate = xml_VSPortInfo.VSPort_IF_SimBaudRate;

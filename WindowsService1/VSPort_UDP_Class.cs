@@ -31,7 +31,7 @@ namespace WindowsService1
         {
             this.VSPort_PortName = xml_VSPortInfo.Port_Name;
             this.VSPort_RemarkName = xml_VSPortInfo.VSPort_RemarkName;
-            this.VSPort_WorkMode = 2;
+            this.VSPort_WorkMode = (uint)XML_Parsing.VSPort_Work_Mode_Enum.VSPort_Work_Mode_UDP;
 
             this.VSport_UDP_DesIPAddr= xml_VSPortInfo.UDP_RemoteIP;
             this.VSport_UDP_DesPort = xml_VSPortInfo.UDP_RemotePort;

@@ -351,31 +351,30 @@ namespace WindowsService1
                 }
 
                 //Caculate whether deleting port instance is needed
-                var KeyCollection = MyVSPort_Dic.Keys;
                 // Names to remove are gathered first and removed after the loop, because removing from
                 // a dictionary while enumerating its keys throws.
-                List<string> Str_List = new List<string>();
-                foreach (var Str in KeyCollection)
+                List<string> Deleted_Names = new List<string>();
+                foreach (var Port_Name in MyVSPort_Dic.Keys)
                 {
-                    bool NeedCreat = true;
+                    bool NeedDelete = true;
                     foreach (var xML_InfoStruct in xML_InfoStructsList)
                     {
-                        if (Str == xML_InfoStruct.Port_Name)
+                        if (Port_Name == xML_InfoStruct.Port_Name)
                         {
-                            NeedCreat = false;
+                            NeedDelete = false;
                         }
                     }
 
-                    if (NeedCreat)
+                    if (NeedDelete)
                     {
-                        MyVSPort_Dic.TryGetValue(Str, out abs_VSPort_Form value);
+                        MyVSPort_Dic.TryGetValue(Port_Name, out abs_VSPort_Form value);
                         Delete_VSPort(value);
-                        Str_List.Add(Str);
+                        Deleted_Names.Add(Port_Name);
                     }
                 }
-                if (Str_List.Count != 0)
+                if (Deleted_Names.Count != 0)
                 {
-                    foreach (var item in Str_List)
+                    foreach (var item in Deleted_Names)
                     {
                         MyVSPort_Dic.Remove(item);
                     }

@@ -17,8 +17,7 @@ namespace WindowsService1
     public class VSPort_TCPS_Class : abs_VSPort_Form
     {
         /// <summary>
-        /// Read from the config but not used by the code shown; keep-alive is always set on
-        /// accepted clients.
+        /// Read from the config but not used: keep-alive is always set on accepted clients.
         /// </summary>
         int TCPS_Socket_IFKeepAlive;
 
@@ -371,12 +370,9 @@ namespace WindowsService1
                 }
                 foreach (Socket Client in TCPS_Connected_Clients)
                 {
-                    bool TempPart1 = Client.Poll(100, SelectMode.SelectRead);
-                    int TempPart2 = Client.Available;
-                    bool TempPart3 = Client.Connected;
                     // Readable with no data means the peer closed. Connected false means a
                     // previous operation failed.
-                    if ((TempPart1 && TempPart2==0) || (TempPart3 == false))
+                    if ((Client.Poll(100, SelectMode.SelectRead) && Client.Available == 0) || !Client.Connected)
                     {
                         New_TCPS_Connected_Clients.Remove(Client);
                         Client.Close();

@@ -62,7 +62,7 @@ namespace Library
 
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
                 return false;
@@ -177,7 +177,7 @@ namespace Library
 
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }

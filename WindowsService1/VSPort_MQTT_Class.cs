@@ -172,7 +172,7 @@ namespace WindowsService1
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(string.Format("{0}{1}{2}", Url_Str, MQTT_deviceSN_Num, Str));
             byte[] bytes = Encoding.GetEncoding("UTF-8").GetBytes(this.MQTT_deviceSN_Num);
             httpWebRequest.Method = "POST";
-            httpWebRequest.ContentLength = (long)bytes.Length;
+            httpWebRequest.ContentLength = bytes.Length;
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.MaximumAutomaticRedirections = 1;
             httpWebRequest.AllowAutoRedirect = true;
@@ -181,7 +181,7 @@ namespace WindowsService1
             {
                 stream = httpWebRequest.GetRequestStream();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -338,23 +338,21 @@ namespace WindowsService1
             ushort crc = 0xFFFF; // 初始化为0xFFFF
             ushort polynom = 0xA001; // 多项式A001h
             int step = 0;
-            crc = 0xFFFF;
             for (int k = 0; k < bytes.Length; k++)
             {
-                crc = (ushort)(Convert.ToInt32(bytes[k]) ^ Convert.ToInt32(crc));
-                polynom = 0xA001;
+                crc = (ushort)(bytes[k] ^ crc);
                 while (step < 8)
                 {
-                    if ((Convert.ToInt32(crc) % 2) == 1)
+                    if ((crc % 2) == 1)
                     {
                         crc--;
-                        crc = (ushort)(Convert.ToInt32(crc) / 2);
+                        crc = (ushort)(crc / 2);
                         step++;
-                        crc = (ushort)(Convert.ToInt32(crc) ^ Convert.ToInt32(polynom));
+                        crc = (ushort)(crc ^ polynom);
                     }
                     else
                     {
-                        crc = (ushort)(Convert.ToInt32(crc) / 2);
+                        crc = (ushort)(crc / 2);
                         step++;
                     }
                 }

@@ -93,7 +93,7 @@ namespace WindowsService1
                     VSPort_NET_RecevCnt += (ulong)Length;
                     Vcom_RunTime_Struct.NET_RecevCnt = VSPort_NET_RecevCnt;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
 
@@ -216,7 +216,7 @@ namespace WindowsService1
             {
                 VSPort_UDP_Socket.SendTo(buff, UDP_DesIE);
             }
-            catch(Exception e)
+            catch(Exception)
             {
 
             }

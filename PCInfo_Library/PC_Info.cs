@@ -41,16 +41,16 @@ namespace PCInfo_Library
             // The upper bound is exclusive, so 65535 is never tried.
             for (int port = 5000; port < 65535; port++)
             {
-                bool Finded = false;
-                foreach (int vv in portArray)
+                bool Found = false;
+                foreach (int usedPort in portArray)
                 {
-                    if (port == vv)
+                    if (port == usedPort)
                     {
-                        Finded = true;
+                        Found = true;
                         break;
                     }
                 }
-                if (Finded == false)
+                if (Found == false)
                 {
                     return port;
                 }
@@ -150,20 +150,19 @@ namespace PCInfo_Library
         /// </summary>
         public static bool IsMatchIPAddress(string ip)
         {
-            Regex r1 = new Regex(@"^[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}$");
-            bool r1_y = r1.IsMatch(ip);
-            if (r1_y == false)
+            Regex regex = new Regex(@"^[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}$");
+            if (regex.IsMatch(ip) == false)
             {
                 return false;
             }
 
             string[] Split_Array = ip.Split('.');
-            foreach(string vv in Split_Array.ToArray())
+            foreach(string part in Split_Array)
             {
                 // The regex has already limited each part to one to three digits, so this cannot
                 // overflow; "010" parses as 10 and passes.
-                int rr = Convert.ToInt32(vv);
-                if(rr>255)
+                int value = Convert.ToInt32(part);
+                if(value>255)
                 {
                     return false;
                 }

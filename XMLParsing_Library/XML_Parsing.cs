@@ -180,15 +180,13 @@ namespace XMLParsing_Library
         /*向VSPort_ini_XML文件中增加一个虚拟串口的MQTT网络配置*/
         private static void Append_VSPortXMLInfo_Mqtt(XML_InfoStruct netInfo,string configPath)
         {
-            string path = configPath;
-
             XmlDocument xmlDoc = new XmlDocument();
             // With no resolver, Load does not fetch external DTDs or entities referenced by the
             // file.
             xmlDoc.XmlResolver = null;
             // Load sits outside the try, so a malformed file throws to the caller. Only Save
             // failures are swallowed.
-            xmlDoc.Load(path);
+            xmlDoc.Load(configPath);
             XmlNode root = xmlDoc.SelectSingleNode("VSPort_Library");					//defined node
 
             XmlNode node = xmlDoc.CreateElement(netInfo.Port_Name);						//create name node
@@ -216,7 +214,7 @@ namespace XMLParsing_Library
             node.AppendChild(e5);
             try
             {
-                xmlDoc.Save(path);
+                xmlDoc.Save(configPath);
             }
             catch
             {
@@ -226,11 +224,9 @@ namespace XMLParsing_Library
         /*向VSPort_ini_XML文件中增加一个虚拟串口的UDP网络配置*/
         private static void Append_VSPortXMLInfo_UDP(XML_InfoStruct netInfo,string configPath)
         {
-            string path = configPath;
-
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            xmlDoc.Load(path);
+            xmlDoc.Load(configPath);
             XmlNode root = xmlDoc.SelectSingleNode("VSPort_Library");					//defined node
 
             XmlNode node = xmlDoc.CreateElement(netInfo.Port_Name);						//create name node
@@ -269,7 +265,7 @@ namespace XMLParsing_Library
             node.AppendChild(e8);
             try
             {
-                xmlDoc.Save(path);
+                xmlDoc.Save(configPath);
             }
             catch
             {
@@ -279,11 +275,9 @@ namespace XMLParsing_Library
         /*向VSPort_ini_XML文件中增加一个虚拟串口的TCPC网络配置*/
         private static void Append_VSPortXMLInfo_TCPC(XML_InfoStruct netInfo,string configPath)
         {
-            string path = configPath;
-
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            xmlDoc.Load(path);
+            xmlDoc.Load(configPath);
             XmlNode root = xmlDoc.SelectSingleNode("VSPort_Library");					//defined node
 
             XmlNode node = xmlDoc.CreateElement(netInfo.Port_Name);						//create name node
@@ -314,7 +308,7 @@ namespace XMLParsing_Library
             node.AppendChild(e6);
             try
             {
-                xmlDoc.Save(path);
+                xmlDoc.Save(configPath);
             }
             catch
             {
@@ -324,11 +318,9 @@ namespace XMLParsing_Library
         /*向VSPort_ini_XML文件中增加一个虚拟串口的TCPS网络配置*/
         private static void Append_VSPortXMLInfo_TCPS(XML_InfoStruct netInfo, string configPath)
         {
-            string path = configPath;
-
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            xmlDoc.Load(path);
+            xmlDoc.Load(configPath);
             XmlNode root = xmlDoc.SelectSingleNode("VSPort_Library");					//defined node
 
             XmlNode node = xmlDoc.CreateElement(netInfo.Port_Name);						//create name node
@@ -363,7 +355,7 @@ namespace XMLParsing_Library
             node.AppendChild(e7);
             try
             {
-                xmlDoc.Save(path);
+                xmlDoc.Save(configPath);
             }
             catch
             {
@@ -487,8 +479,7 @@ namespace XMLParsing_Library
         /*读取VSPort_ini库中所有的虚拟串口*/
         public static List<XML_InfoStruct> Traverse_VSPortXML_Path(string configPath)
         {
-            string path = configPath;
-            FileInfo TmpFileInfo = new FileInfo(path);
+            FileInfo TmpFileInfo = new FileInfo(configPath);
             if (!TmpFileInfo.Exists)
             {
                 return null;
@@ -499,7 +490,7 @@ namespace XMLParsing_Library
 
             // The reader is created outside the try, so a missing or locked file throws to the
             // caller instead of returning null.
-            XmlReader reader = XmlReader.Create(path);
+            XmlReader reader = XmlReader.Create(configPath);
             
             XML_InfoStruct infoElement;//当前XML中读到的数据以结构体形式返回
             // One struct is reused for every port. Add stores a copy, but fields the current mode
